@@ -1,4 +1,3 @@
-using TellaLor.Classes;
 using TellaLor.Models;
 using TellaLor.Pages;
 using System;

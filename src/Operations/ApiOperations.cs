@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using static Newtonsoft.Json.JsonConvert;
 
 using System.Windows;
-using DevExpress.Xpf.Grid.Hierarchy;
 
 namespace TellaLor.Operations
 {

@@ -176,7 +176,7 @@ namespace TellaLor.Pages
                 Globals.ResetActiveInstrumentforLazyload();
 
                 var ops = new ApiOperations();
-                var uiNstruments = await ops.GetInstruments();
+                var uiNstruments = await ops.GetInstruments(0);
 
                 // For an instrument with more than one selection, the placeholder selection with
                 // ID 0 is dropped, so only real saved selections remain. An instrument with a
@@ -1243,7 +1243,7 @@ namespace TellaLor.Pages
 
         private void NewWP_Click(object sender, RoutedEventArgs e)
         {
-            EditWorkspace wp = new EditWorkspace(WorkspaceEditType.Insert);
+            EditWorkspace wp = new EditWorkspace(WorkspaceEditType.Insert, null);
             wp.Closed += EditWorkspace_Closed;
             wp.ShowDialog();
         }

@@ -13,7 +13,6 @@ using System.Net.Http;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.AspNet.SignalR.Client.Transports;
 using Newtonsoft.Json;
-using TellaLor.Models.Charts;
 using System.Windows.Threading;
 
 namespace TellaLor.Pages
