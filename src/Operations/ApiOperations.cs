@@ -26,8 +26,9 @@ namespace TellaLor.Operations
         public ApiOperations()
         {
             baseUrl = "http://devlocal.marketfeed.example";
-            // This second assignment overwrites the first, so requests always go to the live host.
-            baseUrl = "https://live.marketfeed.example";
+            // This second assignment overwrites the first, so requests go to the host that the
+            // ApiURL setting names (by default the live host).
+            baseUrl = TellaLor.Properties.Settings.Default.ApiURL;
         }
 
         #region Authentication

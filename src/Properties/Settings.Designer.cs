@@ -120,5 +120,17 @@ namespace TellaLor.Properties {
                 this["ServerURL"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://live.marketfeed.example")]
+        public string ApiURL {
+            get {
+                return ((string)(this["ApiURL"]));
+            }
+            set {
+                this["ApiURL"] = value;
+            }
+        }
     }
 }
