@@ -37,6 +37,7 @@ namespace TellaLor.Models
         /// <summary>
         /// Starts with one blank selection. A deserialized list replaces it.
         /// </summary>
+        [Newtonsoft.Json.JsonProperty(ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace)]
         public List<StrikeInstrumentUsers> UserSelections { get; set; } = new List<StrikeInstrumentUsers>() { new StrikeInstrumentUsers() };
 
         public StrikeInstrumentUsers getUserSelectionById(int UserSelectionID)
