@@ -36,7 +36,7 @@ namespace TellaLor
 
 
 
-        public static Popup MostRecentPopup=null;
+        public static Popup MostRecentPopup;
 
 
         public static void ResetActiveInstrumentforLazyload()
