@@ -1,6 +1,6 @@
 // Stand-in for the strike server, which cannot be had: the HTTP API that src/Operations/ApiOperations
-// calls (Api.cs), with its data in memory and seeded from seed.json (Store.cs). Start it with --urls,
-// as any ASP.NET Core program.
+// calls (Api.cs), with its data in memory and seeded from seed.json (Store.cs), and the SignalR 2 hub
+// that DetailsPage connects to (Hub.cs). Start it with --urls, as any ASP.NET Core program.
 using StrikeServer;
 
 ServerApp.Build(args).Run();
@@ -21,6 +21,7 @@ namespace StrikeServer
             builder.Services.AddSingleton(store);
             var app = builder.Build();
             Api.Map(app, store);
+            Hub.Map(app, store);
             return app;
         }
     }
