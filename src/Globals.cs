@@ -289,10 +289,9 @@ namespace TellaLor
 
                     l.UserSelections.ForEach(selection =>
                     {
-                        // Finds the instrument by ID, but removes by the selection reference. If
-                        // the instrument holds a different object with that ID, this removal does
-                        // nothing.
-                        AllInstruments.FirstOrDefault(inst => inst.UserSelections.Any(us => us.ID == selection.ID))?.UserSelections.Remove(selection);
+                        // Finds the instrument and removes the selection by ID, since the
+                        // instrument may hold a different object with that ID.
+                        AllInstruments.FirstOrDefault(inst => inst.UserSelections.Any(us => us.ID == selection.ID))?.UserSelections.RemoveAll(us => us.ID == selection.ID);
                     });
                     AllLayouts.Remove(l);
                     return true;
