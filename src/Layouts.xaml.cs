@@ -138,11 +138,10 @@ namespace TellaLor
 
                 // Only the root and one level of groups are walked, so panels nested deeper than
                 // that get no StrikeControl.
-                foreach (BaseLayoutItem item in layoutManager.LayoutRoot.Items)
+                foreach (BaseLayoutItem item in layoutManager.LayoutRoot.Items.ToList())
                 {
-                    // Removing a panel inside SetPanelContent changes LayoutRoot.Items while this
-                    // loop runs over it; the exception that raises goes to the catch below and
-                    // content setup for the later panels stops.
+                    // The loop walks a copy, since SetPanelContent may remove a panel from
+                    // LayoutRoot.Items.
                     if (item is LayoutPanel)
                     {
                         SetPanelContent(item as LayoutPanel);

@@ -51,8 +51,7 @@ namespace TellaLor.Pages
                 foreach (var value in selectedValues)
                 {
 
-                    // Splitting on a bare comma keeps any leading space, so a code after the first
-                    // in a ", " joined list does not match and is fetched again.
+                    // Codes already in the list are tracked already; only new ones are fetched.
                     if (ResultAdditionalIDs == null || !ResultAdditionalIDs.Split(',').Contains(value))
                     {
                         // Each new code is awaited in turn, so Save finishes only after every
@@ -64,9 +63,8 @@ namespace TellaLor.Pages
                 }
 
                 
-                // Joined with ", ", while the constructor splits on ",", so a reopened dialog may
-                // see codes with a leading space.
-                ResultAdditionalIDs = string.Join(", ", selectedValues);
+                // Joined with ",", as the constructor and StrikeControl split it.
+                ResultAdditionalIDs = string.Join(",", selectedValues);
             }
             ResultTitle = TitleTextBox.Text;
             ResultMode = Convert.ToString(cbMode.SelectedValue);

@@ -703,8 +703,8 @@ namespace TellaLor.Pages
         }
 
         /// <summary>
-        /// Clears the user before closing the windows, then drops the hub and stops the checker, so
-        /// no reconnect happens after logout.
+        /// Clears the user before closing the other windows, then drops the hub and stops the
+        /// checker, so no reconnect happens after logout.
         /// </summary>
         private void btnLogout_Click(object sender, RoutedEventArgs e)
         {
@@ -714,9 +714,11 @@ namespace TellaLor.Pages
                 if (messageBoxResult == System.Windows.MessageBoxResult.Yes)
                 {
                     Globals.LoggedInUser = null;
+                    // The window that holds this page stays open for the sign-in page.
                     foreach (Window win in System.Windows.Application.Current.Windows)
                     {
-                        win.Close();
+                        if (win != Window.GetWindow(this))
+                            win.Close();
                     }
                     HubConnection_Closed();
                     ConnectionChecker.Stop();

@@ -434,6 +434,7 @@ namespace TellaLor.Pages
         {
             try
             {
+                this.CurrentSettings.active = this.Active.IsChecked == true;
                 await UpdateInstruement();
                 // Runs after the save. For an inactive selection it closes the popup, drops the
                 // score, and sets the selection id to 0, so the next Loaded shows Activate.
@@ -870,6 +871,7 @@ namespace TellaLor.Pages
             var comboBox = e.OriginalSource as ComboBox;
             if (comboBox.IsMouseCaptureWithin || comboBox.IsKeyboardFocused)
             {
+                sound = Convert.ToString(comboBox.SelectedValue);
                 await UpdateInstruement();
             }
             return;
