@@ -129,13 +129,10 @@ namespace DevExpress.Xpf.Grid.LookUp
             var items = itemsSource.Cast<object>();
             if (IncrementalFiltering && !string.IsNullOrEmpty(textBox.Text))
             {
-                var args = new SubstituteDisplayFilterEventArgs
-                {
-                    DisplayText = textBox.Text,
-                    DisplayFilter = CriteriaOperator.Parse($"Contains({DisplayMember},?)", textBox.Text)
-                };
+                var defaultFilter = CriteriaOperator.Parse($"Contains({DisplayMember},?)", textBox.Text);
+                var args = new SubstituteDisplayFilterEventArgs { DisplayText = textBox.Text, DisplayFilter = defaultFilter };
                 SubstituteDisplayFilter?.Invoke(this, args);
-                var filter = args.DisplayFilter;
+                var filter = args.Handled ? args.DisplayFilter : defaultFilter;
                 items = items.Where(item => filter == null || filter.Fit(item));
             }
             ShowItems(items.ToList());
