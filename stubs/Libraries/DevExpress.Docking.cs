@@ -314,7 +314,8 @@ namespace DevExpress.Xpf.Docking
         {
             manager.GroupOf(item)?.Items.Remove(item);
             group.Items.Insert(Math.Clamp(index, 0, group.Items.Count), item);
-            Completed(item);
+            manager.ActiveDockItem = item;
+            manager.RaiseDockOperationCompleted(item);
         }
 
         /// <summary>
@@ -323,23 +324,21 @@ namespace DevExpress.Xpf.Docking
         /// </summary>
         public void Dock(BaseLayoutItem target, BaseLayoutItem item, DockType type)
         {
+            // Taken out first, so that the target's index is read in the group as it will stand.
             manager.GroupOf(item)?.Items.Remove(item);
             var group = manager.GroupOf(target) ?? manager.LayoutRoot;
-            var index = group.Items.IndexOf(target) + (type == DockType.Left || type == DockType.Top ? 0 : 1);
-            group.Items.Insert(Math.Clamp(index, 0, group.Items.Count), item);
-            Completed(item);
+            Insert(group, item, group.Items.IndexOf(target) + (IsBefore(type) ? 0 : 1));
+        }
+
+        private static bool IsBefore(DockType type)
+        {
+            return type == DockType.Left || type == DockType.Top;
         }
 
         private void AddToRoot(BaseLayoutItem item, DockType type)
         {
-            manager.LayoutRoot.Items.Insert(type == DockType.Left || type == DockType.Top ? 0 : manager.LayoutRoot.Items.Count, item);
+            manager.LayoutRoot.Items.Insert(IsBefore(type) ? 0 : manager.LayoutRoot.Items.Count, item);
             manager.ActiveDockItem = item;
-        }
-
-        private void Completed(BaseLayoutItem item)
-        {
-            manager.ActiveDockItem = item;
-            manager.RaiseDockOperationCompleted(item);
         }
     }
 }
