@@ -311,7 +311,7 @@ namespace TellaLor.Pages
                 var StUser = instrument.UserSelections.FirstOrDefault(u => (u.ID == strikeInstrumentUserID));
 
                 // Set Score Info
-                StUser.ScoreInfo = new StrikeScore(instrument.Code, instrument.ID, strikeInstrumentUserID);
+                StUser.ScoreInfo ??= new StrikeScore(instrument.Code, instrument.ID, strikeInstrumentUserID);
 
                 // Not awaited, so a failed track call does not block opening the meter.
                 hubProxy.Invoke("TrackInstrumentv2", "{Code:'" + instrument.Code + "',HyperMode:'" + StUser.hypermode.ToString() + "'}");
@@ -714,12 +714,15 @@ namespace TellaLor.Pages
                 if (messageBoxResult == System.Windows.MessageBoxResult.Yes)
                 {
                     Globals.LoggedInUser = null;
+                    Settings.Default.password = string.Empty;
+                    Settings.Default.Save();
                     // The window that holds this page stays open for the sign-in page.
                     foreach (Window win in System.Windows.Application.Current.Windows)
                     {
                         if (win != Window.GetWindow(this))
                             win.Close();
                     }
+                    hubConnection?.Stop();
                     HubConnection_Closed();
                     ConnectionChecker.Stop();
                     this.NavigationService.Navigate(new LoginPage());

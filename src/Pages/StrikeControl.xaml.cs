@@ -651,6 +651,7 @@ namespace TellaLor.Pages
                     selection.ping = true;
                     selection.popup = true;
                     selection.Title = localCodeId;
+                    selection.CodeID = localCodeId;
                     selection.pingsound = Convert.ToString(sound);
                     selection.InstID = orig.InstID;
                     selection.ID = 0;
@@ -664,7 +665,7 @@ namespace TellaLor.Pages
                     selection.triggerlevel = Convert.ToInt32(this.cbLevels.SelectedValue);
                     selection.mode = this.CurrentSettings.mode;
                     selection.timeinterval = this.CurrentSettings.timeinterval;
-                    selection.AdditionalIDs = this.CurrentSettings.AdditionalIDs;
+                    selection.AdditionalIDs = new List<string>(this.CurrentSettings.AdditionalIDs);
                     if (orig != null && this.CurrentSettings != null)
                     {
                         selection.mute = this.CurrentSettings.mute;
@@ -918,6 +919,10 @@ namespace TellaLor.Pages
             try
             {
                 await UpdateInstruement();
+                foreach (var code in CurrentSettings.AdditionalIDs)
+                {
+                    await Globals.MainPage.InvokeInstrument(code, CurrentSettings.hypermode);
+                }
             }
             catch (Exception ex)
             {
