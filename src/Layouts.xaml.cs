@@ -48,7 +48,7 @@ namespace TellaLor
             this.LocationChanged += Window_LocationChanged;
         }
 
-        public void Window_Loaded(object sender, RoutedEventArgs e)
+        public async void Window_Loaded(object sender, RoutedEventArgs e)
         {
             // Looks up the saved layout by ID; with ID 0, or an ID that is not in
             // Globals.AllLayouts, it takes the create path instead.
@@ -69,11 +69,10 @@ namespace TellaLor
             }
             else
             {
-                // Neither call is awaited, so _isWindowLoaded becomes true before the server has
-                // returned the new ID, and size or location saves begin only once LayoutID is
-                // above zero.
-                CreateOrUpdateLayout();
-                LoadLayoutData();
+                // The create is awaited first, so the list that LoadLayoutData reads already holds
+                // the new layout; size or location saves begin only once LayoutID is above zero.
+                await CreateOrUpdateLayout();
+                await LoadLayoutData();
             }
             _isWindowLoaded = true;
         }

@@ -93,10 +93,24 @@ namespace DevExpress.Xpf.Grid.LookUp
             }
         }
 
+        /// <summary>
+        /// Setting it empty also drops the pick, without raising SelectedIndexChanged.
+        /// </summary>
         public string Text
         {
             get { return textBox.Text; }
-            set { SetText(value); }
+            set
+            {
+                SetText(value);
+                if (string.IsNullOrEmpty(value))
+                {
+                    updating = true;
+                    listBox.UnselectAll();
+                    updating = false;
+                    SelectedItem = null;
+                    values.Clear();
+                }
+            }
         }
 
         /// <summary>
