@@ -177,7 +177,7 @@ namespace TellaLor
                     // When this is the only layout-free selection on the instrument, it is kept
                     // and reset instead of removed. Its ID becomes 0 and its title reverts to the
                     // code. This means the instrument keeps its base selection.
-                    if (instrumentSelection.UserSelections.Where(u => u.LayoutId == 0).Count() == 1 && userSelection != null)
+                    if (instrumentSelection.UserSelections.Where(u => u.LayoutId == 0).Count() == 1 && userSelection != null && userSelection.LayoutId == 0)
                     {
                         userSelection.ID = 0;
                         userSelection.Title = userSelection.CodeID;

@@ -631,7 +631,7 @@ namespace TellaLor.Pages
                     {
                         var layouts = (Layouts)code as Layouts;
                         var instrument = new StrikeInstruments() { ID = this.localId, Code = this.localCodeId };
-                        layouts.defaultLookUpEdit_SelectedIndexChanged(instrument, CurrentSettings.AdditionalIDs, CurrentSettings.timeinterval, CurrentSettings.mode);
+                        layouts.defaultLookUpEdit_SelectedIndexChanged(instrument, new List<string>(CurrentSettings.AdditionalIDs), CurrentSettings.timeinterval, CurrentSettings.mode);
                         return;
                     }
                     return;

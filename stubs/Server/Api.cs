@@ -190,7 +190,7 @@ namespace StrikeServer
             });
 
             // Each instrument of the category (0: all) with a placeholder selection first, then every
-            // selection of it saved in the profile, those in layouts too.
+            // active selection of it saved in the profile, those in layouts too.
             api.MapPost("/getinstrumentsv3", (JsonObject body, HttpContext ctx) =>
             {
                 lock (store)
@@ -205,7 +205,7 @@ namespace StrikeServer
                         i.CatID,
                         CatName = store.Categories.First(c => c.ID == i.CatID).Name,
                         UserSelections = new[] { new JsonObject { ["ID"] = 0, ["InstID"] = i.ID, ["CodeID"] = i.Code, ["Title"] = i.Code, ["active"] = false } }
-                            .Concat(store.Selections.Where(s => s.ProfileID == profileId && s.InstID == i.ID).Select(s => s.Data))
+                            .Concat(store.Selections.Where(s => s.ProfileID == profileId && s.InstID == i.ID && ((bool?)s.Data["active"] ?? false)).Select(s => s.Data))
                     }).ToList());
                 }
             });

@@ -64,6 +64,9 @@ namespace TellaLor.Tests
             var kept = Globals.AllInstruments[0].UserSelections;
             Assert.Equal(new[] { 0, 7 }, kept.Select(u => u.ID));
             Assert.Equal("EURUSD", kept[0].Title);
+
+            Assert.True(Globals.RemoveUserSelectionById("EURUSD", 7));
+            Assert.Equal(0, Assert.Single(kept).ID);
         }
 
         [Fact]
