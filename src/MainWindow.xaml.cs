@@ -32,7 +32,9 @@ namespace TellaLor
             ApplicationThemeHelper.ApplicationThemeName = Theme.Office2019Black.Name;
             this.Title = Title + " " + version;
             AutoUpdater.Start("https://updates.example/tsupdates/ts-version-info-83.xml");
-            // The app opens on sign-in inside the frame defined in the XAML.
+            // The app opens on sign-in inside the frame defined in the XAML. Pages are only left
+            // forward, so no back entry is kept.
+            frame.Navigated += (s, e) => frame.NavigationService.RemoveBackEntry();
             frame.Navigate(new LoginPage());
         }
 

@@ -178,10 +178,11 @@ namespace TellaLor.Pages
                 var ops = new ApiOperations();
                 var uiNstruments = await ops.GetInstruments(0);
 
-                // For an instrument with more than one selection, the placeholder selection with
-                // ID 0 is dropped, so only real saved selections remain. An instrument with a
-                // single selection keeps its ID 0 entry.
-                uiNstruments.Where(instr => instr.UserSelections.Count > 1).ToList()
+                // For an instrument with more than one layout-free selection, the placeholder
+                // selection with ID 0 is dropped, so only real saved selections remain. An
+                // instrument whose only other selections are in layouts keeps its ID 0 entry,
+                // which gives it its tile in the category tab.
+                uiNstruments.Where(instr => instr.UserSelections.Count(u => u.LayoutId == 0) > 1).ToList()
                             .ForEach(instr => instr.UserSelections.Remove(
                                                                         instr.UserSelections.FirstOrDefault(
                                                                             u => (u.ID == 0))));
@@ -251,13 +252,16 @@ namespace TellaLor.Pages
         }
 
         /// <summary>
-        /// Closes every meter window and resets the active set. The caller then navigates to a new
-        /// DetailsPage, which rebuilds the meters for the new profile.
+        /// Stops this page's checker and hub, closes every meter window and resets the active set.
+        /// The caller then navigates to a new DetailsPage, which rebuilds the hub and the meters for
+        /// the new profile.
         /// </summary>
         private async void SwitchProfiles()
         {
             try
             {
+                ConnectionChecker.Stop();
+                hubConnection?.Stop();
 
                 foreach (Window win in System.Windows.Application.Current.Windows)
                 {
@@ -642,7 +646,8 @@ namespace TellaLor.Pages
                         }
                     }
 
-                    RefreshDate = DateTime.UtcNow;
+                    if (RefreshDate == DateTime.MinValue)
+                        RefreshDate = DateTime.UtcNow;
                     await hubProxy.Invoke("PingSent", JsonConvert.SerializeObject("MainWindow"));
                 }
                 catch (Exception ex)
