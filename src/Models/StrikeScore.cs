@@ -17,6 +17,7 @@ namespace TellaLor.Models
         private double score;
         private double previousScore;
         private bool islocked = false;
+        private string title;
 
         /// <summary>
         /// Each instance gets a fresh GUID, so two scores for the same code still differ.
@@ -31,7 +32,15 @@ namespace TellaLor.Models
 
         public string Guid { get { return this.gui; } }
         public string Code { get; set; }
-        public string Title { get; set; }
+        public string Title
+        {
+            get { return title; }
+            set
+            {
+                title = value;
+                OnPropertyChanged("Title");
+            }
+        }
         public int ID { get; set; }
         public int UserSelectionID { get; set; }
         public string WindowTitle

@@ -575,10 +575,12 @@ namespace TellaLor.Pages
                 if (!useSliderForLevels)
                 {
                     this.CurrentSettings.triggerlevel = Convert.ToInt32(this.cbLevels.SelectedValue);
+                    this.volumeSlider.Value = this.CurrentSettings.triggerlevel;
                 }
                 else
                 {
                     this.CurrentSettings.triggerlevel = Convert.ToInt32(this.volumeSlider.Value);
+                    this.cbLevels.SelectedValue = this.CurrentSettings.triggerlevel;
                 }
 
                 // When the selection is shown as a popup, its current size and position are saved
