@@ -37,6 +37,19 @@ namespace TellaLor.Common
             }
         }
 
+        /// <summary>
+        /// Clear raises a Reset with no OldItems, so the handlers are taken off the items here
+        /// before they go.
+        /// </summary>
+        protected override void ClearItems()
+        {
+            foreach (T item in this)
+            {
+                item.PropertyChanged -= new PropertyChangedEventHandler(item_PropertyChanged);
+            }
+            base.ClearItems();
+        }
+
         void item_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Reset makes bound views rebuild completely on every item change, which is costly

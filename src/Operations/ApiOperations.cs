@@ -529,10 +529,10 @@ namespace TellaLor.Operations
                 var parameters = new { code };
                 string json = JsonConvert.SerializeObject(parameters);
 
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Add("token", Globals.LoggedInUser.token);
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
-                var response = await client.PostAsync(url, content);
+                using var response = await client.PostAsync(url, content);
 
                 var result = await response.Content.ReadAsStringAsync();
 
