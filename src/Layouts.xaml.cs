@@ -381,9 +381,8 @@ namespace TellaLor
 
             ApiOperations operation = new ApiOperations();
 
-            // FirstOrDefault followed by .UserSelections throws when the layout is not in
-            // Globals.AllLayouts.
-            var layoutUserSelection = Globals.AllLayouts.Where(u => u.Id == Layout.Id).FirstOrDefault().UserSelections;
+            // A layout that is not in Globals.AllLayouts has no selections to close.
+            var layoutUserSelection = Globals.AllLayouts.Where(u => u.Id == Layout.Id).FirstOrDefault()?.UserSelections;
 
             if (layoutUserSelection != null)
             {

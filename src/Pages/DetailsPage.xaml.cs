@@ -284,7 +284,7 @@ namespace TellaLor.Pages
         public void DeactivateInstrument(int userSelectionID)
         {
             var grd = FindElementByName<ItemsControl>(tabCategory, "listInstruments");
-            var source = grd.ItemsSource as List<StrikeInstrumentUsers>;
+            var source = grd.ItemsSource as IEnumerable<StrikeInstrumentUsers>;
             foreach (StrikeInstrumentUsers user in source)
             {
                 int itemId = user.ID;
@@ -559,7 +559,7 @@ namespace TellaLor.Pages
                 hubConnection.StateChanged += HubConnection_StateChanged;
                 // Blocks until the connection starts. The Received handler is attached only after
                 // Start, so messages that arrive during the start are not handled. On failure the
-                // checker is never started from here.
+                // catch starts the checker, so a later tick tries again.
                 hubConnection.Start().Wait();
                 hubConnection.Received += HubConnection_Received;
                 ConnectionChecker.Start();
@@ -568,6 +568,7 @@ namespace TellaLor.Pages
             catch (Exception ex)
             {
                 this.ShowConnected(false);
+                ConnectionChecker.Start();
                 Globals.LogError(ex, "Error connecting to hub");
             }
         }
@@ -790,7 +791,8 @@ namespace TellaLor.Pages
 
 
                             var userSelections = Globals.GetAllUserSelectionByCodeWithAdditionalIDs(Barinfo.i);
-                            // A code with no selections ends the rest of the batch as well.
+                            // A failed look-up ends the rest of the batch as well; a code with
+                            // no selections gives an empty list.
                             if (userSelections == null)
                                 return;
 
@@ -1123,7 +1125,8 @@ namespace TellaLor.Pages
 
         /// <summary>
         /// The value is stored on the user and saved to settings. The new WaveOutEvent set here is
-        /// local and is not the one audioEngine plays through.
+        /// local and is not the one audioEngine plays through; with no device open, its volume
+        /// goes to this program's sound output as a whole. It is disposed once set.
         /// </summary>
         private void volumeSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
@@ -1133,7 +1136,7 @@ namespace TellaLor.Pages
                 Settings.Default.volume = e.NewValue;
                 Settings.Default.Save();
 
-                var OutputDev = new NAudio.Wave.WaveOutEvent();                
+                using var OutputDev = new NAudio.Wave.WaveOutEvent();                
                 OutputDev.Volume = (float)Globals.LoggedInUser.volume / 100;
 
                 Globals.LogInfo("Slider Changed " + e.NewValue + Environment.StackTrace);

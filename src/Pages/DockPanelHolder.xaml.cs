@@ -77,12 +77,12 @@ namespace TellaLor.Pages
                 // Index is computed but unused here; placement comes from the Dock call below.
                 int index = parent.Items.IndexOf(chartpanel);
 
-                LayoutPanel result = chartpanel.GetDockLayoutManager().DockController.AddPanel(DockType.Left);
+                LayoutPanel result = chartpanel.GetDockLayoutManager().DockController.AddPanel(DockType.Top);
 
                 result.Content = new DockPanelHolder();
                 result.Caption = Guid.NewGuid().ToString();
 
-                chartpanel.GetDockLayoutManager().DockController.Dock(chartpanel, result, DockType.Left);
+                chartpanel.GetDockLayoutManager().DockController.Dock(chartpanel, result, DockType.Top);
 
             }
 
@@ -125,12 +125,12 @@ namespace TellaLor.Pages
                 // The document group has just been created, so the clicked panel is not yet in it.
                 int index = doc.Items.IndexOf(chartpanel);
 
-                LayoutPanel result = chartpanel.GetDockLayoutManager().DockController.AddPanel(DockType.Right);
+                LayoutPanel result = chartpanel.GetDockLayoutManager().DockController.AddPanel(DockType.Bottom);
 
                 result.Content = new DockPanelHolder();
                 result.Caption = Guid.NewGuid().ToString();
 
-                chartpanel.GetDockLayoutManager().DockController.Dock(chartpanel, result, DockType.Right);
+                chartpanel.GetDockLayoutManager().DockController.Dock(chartpanel, result, DockType.Bottom);
 
             }
 

@@ -22,7 +22,7 @@ namespace TellaLor.Pages
         // DependencyProperty for binding the Instrument property
         public static readonly DependencyProperty InstrumentProperty =
             DependencyProperty.Register("Instrument", typeof(StrikeInstrumentUsers),
-                typeof(StrikeInstrumentUsers));
+                typeof(StrikeControl));
 
         // DependencyProperty for binding the CodeID property
         public static readonly DependencyProperty CodeIDProperty =
@@ -130,7 +130,7 @@ namespace TellaLor.Pages
             {
                 var instr = Globals.GetStrikeInstrumentByInstId(InstrumentId);
                 localLayoutId = LayoutId;
-                localCodeId = instr.Code;
+                localCodeId = instr?.Code;
                 localUserSelectionId = userSelectionId;
                 localId = InstrumentId;
                 resetTimer = new DispatcherTimer();
@@ -284,6 +284,7 @@ namespace TellaLor.Pages
 
                     this.DataContext = strikeScore;
                     // Score changes restart the reset timer through UpdateScore.
+                    strikeScore.PropertyChanged -= StrikeScore_PropertyChanged;
                     strikeScore.PropertyChanged += StrikeScore_PropertyChanged;
                     strikeScore.Score = 0;
                     // Both the score and the shared converter need the current height so that bar
@@ -772,7 +773,7 @@ namespace TellaLor.Pages
                     }
                 }
 
-                this.strikeScore = CurrentSettings.ScoreInfo;
+                this.strikeScore = CurrentSettings?.ScoreInfo;
 
                 UserControl_Loaded(null, null);
             }
@@ -942,7 +943,7 @@ namespace TellaLor.Pages
         {
             var title = (this.DataContext as StrikeScore);
 
-            var dialog = new CustomInputBox(title.Title, sound, AdditionalIds.Text, timeInterval, mode, localCodeId, Hypermode.IsChecked.Value);
+            var dialog = new CustomInputBox(title?.Title, sound, AdditionalIds.Text, timeInterval, mode, localCodeId, Hypermode.IsChecked.Value);
             var dialogResult = dialog.ShowDialog();
             if (dialogResult == true)
             {
@@ -952,7 +953,7 @@ namespace TellaLor.Pages
                 AdditionalIds.Text = dialog.ResultAdditionalIDs;
                 await UpdateInstruement();
                 var resultTitle = dialog.ResultTitle;
-                this.strikeScore.Title = resultTitle;
+                this.strikeScore?.Title = resultTitle;
                 this.txtHeaderLabel.Text = resultTitle;
 
                 var code = GetPopupWindow(localUserSelectionId.ToString());
