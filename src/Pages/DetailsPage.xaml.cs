@@ -46,7 +46,7 @@ namespace TellaLor.Pages
         private Stream sUp;
 
         private string MainPath = Globals.GetAppPath();
-        private DetailsPageiewModel VM = new DetailsPageiewModel();
+        private DetailsPageViewModel VM = new DetailsPageViewModel();
         private DateTime RefreshDate = DateTime.MinValue;
 
         /// <summary>
@@ -873,7 +873,7 @@ namespace TellaLor.Pages
                                             // unchanged.
                                             results = string.Format(results, Barinfo.i, DateTime.UtcNow.ToString("HH:mm:ss fff"), "Green", greenScore);
 
-                                            var el = FindElementByName<UserControl1>(tabCategory, "chartView");
+                                            var el = FindElementByName<ChartView>(tabCategory, "chartView");
                                             if (el != null)
                                             {
                                                 el.AddPoint(Barinfo.i, greenScore);
@@ -911,7 +911,7 @@ namespace TellaLor.Pages
                                             results = string.Format(results, Barinfo.i, DateTime.UtcNow.ToString("HH:mm:ss fff"), "Red", score);
 
 
-                                            var el = FindElementByName<UserControl1>(tabCategory, "chartView");
+                                            var el = FindElementByName<ChartView>(tabCategory, "chartView");
                                             if (el != null)
                                             {
                                                 el.AddPoint(Barinfo.i, score * -1);

@@ -3,9 +3,9 @@ using System.Windows.Controls;
 
 namespace TellaLor.Pages
 {
-    public partial class UserControl1 : UserControl
+    public partial class ChartView : UserControl
     {
-        public UserControl1()
+        public ChartView()
         {
             InitializeComponent();
             // AddPoint relies on the DataContext being a MainViewModel.

@@ -6,7 +6,7 @@ namespace TellaLor.Pages
     /// View model for connection status: ping text plus a pair of visibilities that start Hidden
     /// and are set independently, so nothing keeps them opposite.
     /// </summary>
-    internal class DetailsPageiewModel : INotifyPropertyChanged
+    internal class DetailsPageViewModel : INotifyPropertyChanged
     {
         public string PingStatus
         {
