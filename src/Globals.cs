@@ -279,7 +279,7 @@ namespace TellaLor
         /// Removes the layout's selections from whichever instruments hold a selection with the
         /// same ID, then drops the layout itself.
         /// </summary>
-        public static bool RemoveLayoutLayoutId(int layoutId)
+        public static bool RemoveLayoutById(int layoutId)
         {
             try
             {
@@ -305,7 +305,7 @@ namespace TellaLor
             }
         }
 
-        public static bool RemoveLayoutSelectionLayoutId(int layoutSelectionId)
+        public static bool RemoveLayoutSelectionById(int layoutSelectionId)
         {
             try
             {

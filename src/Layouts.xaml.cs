@@ -400,7 +400,7 @@ namespace TellaLor
             }
             // The layout is removed from memory, the server delete is sent without being awaited,
             // and then the window closes.
-            Globals.RemoveLayoutLayoutId(Layout.Id);
+            Globals.RemoveLayoutById(Layout.Id);
             operation.DeleteUserInstrumentLayoutXMLv3(Layout);
             this.Close();
         }

@@ -193,7 +193,7 @@ namespace TellaLor.Operations
         /// <summary>
         /// Same request shape as SaveAsWorkspace and DeleteWorkspace; only the endpoint differs.
         /// </summary>
-        public async Task<bool> SaveWorpspace(StrikeProfiles newProfile)
+        public async Task<bool> SaveWorkspace(StrikeProfiles newProfile)
         {
             try
             {
@@ -211,7 +211,7 @@ namespace TellaLor.Operations
             }
             catch (Exception ex)
             {
-                Globals.LogError(ex, "SaveWorpspace");
+                Globals.LogError(ex, "SaveWorkspace");
                 return false;
             }
         }

@@ -17,7 +17,7 @@ namespace TellaLor.Pages
         public string ResultAdditionalIDs { get; private set; }
         public int ResultTimeInterval { get; private set; }
         public string ResultMode { get; private set; }
-        bool IsHyperon { get; set; }
+        bool IsHyperOn { get; set; }
 
 
         public CustomInputBox(string title, string sound, string additionalIds, int timeInterval, string mode, string codeID, bool hypermode)
@@ -32,7 +32,7 @@ namespace TellaLor.Pages
             // codes.
             defaultLookUpEdit.EditValue = additionalIds.Split(',');
             cbMode.SelectedValue = mode;
-            IsHyperon = hypermode;
+            IsHyperOn = hypermode;
             // Seeded with the codes the alert already had, so Save fetches only codes that were
             // newly added.
             ResultAdditionalIDs = additionalIds;
@@ -56,7 +56,7 @@ namespace TellaLor.Pages
                     {
                         // Each new code is awaited in turn, so Save finishes only after every
                         // added instrument has been fetched.
-                        await Globals.MainPage.InvokeInstrument(value.ToString(), IsHyperon);
+                        await Globals.MainPage.InvokeInstrument(value.ToString(), IsHyperOn);
                     }
 
                     selectedIds.Add(value.ToString());

@@ -60,7 +60,7 @@ namespace TellaLor.Pages
 
                     var api = new ApiOperations();
 
-                    var response = await api.SaveWorpspace(profile);
+                    var response = await api.SaveWorkspace(profile);
                     if (response)
                     {
                         this.Close();
@@ -75,7 +75,7 @@ namespace TellaLor.Pages
 
                     var api = new ApiOperations();
 
-                    var response = await api.SaveWorpspace(Profile);
+                    var response = await api.SaveWorkspace(Profile);
                     if (response)
                     {
                         this.Close();

@@ -321,7 +321,7 @@ namespace TellaLor.Pages
                 this.Active.IsChecked = CurrentSettings.active;
                 this.Popup.IsChecked = CurrentSettings.popup;
                 // The combo box and the slider both show the same trigger level. Which one is read
-                // back depends on how UpdateInstruement is called.
+                // back depends on how UpdateInstrument is called.
                 this.cbLevels.SelectedValue = CurrentSettings.triggerlevel;
                 this.sound = CurrentSettings.pingsound ?? "geiger";
                 this.timeInterval = CurrentSettings.timeinterval;
@@ -387,7 +387,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                await UpdateInstruement();
+                await UpdateInstrument();
             }
             catch (Exception ex)
             {
@@ -402,7 +402,7 @@ namespace TellaLor.Pages
             {
 
 
-                await UpdateInstruement();
+                await UpdateInstrument();
 
                 // Popup windows are found by their Uid, which is the selection id as text.
                 var code = GetPopupWindow(localUserSelectionId.ToString());
@@ -436,7 +436,7 @@ namespace TellaLor.Pages
             try
             {
                 this.CurrentSettings.active = this.Active.IsChecked == true;
-                await UpdateInstruement();
+                await UpdateInstrument();
                 // Runs after the save. For an inactive selection it closes the popup, drops the
                 // score, and sets the selection id to 0, so the next Loaded shows Activate.
                 if (!this.CurrentSettings.active)
@@ -462,7 +462,7 @@ namespace TellaLor.Pages
         }
 
         /// <summary>
-        /// Same teardown as in Active_Click, but it saves with RemoveLocally false, so the local
+        /// Same teardown as in Active_Click, but it saves with updateLocally false, so the local
         /// store is not rewritten for a selection that the caller removes next.
         /// </summary>
         private async Task DeActivateExt(object sender, RoutedEventArgs e)
@@ -481,7 +481,7 @@ namespace TellaLor.Pages
                         code.Close();
                     }
                     this.strikeScore = new StrikeScore(this.localCodeId, this.localId, this.localUserSelectionId);
-                    await UpdateInstruement(false, false);
+                    await UpdateInstrument(false, false);
                 }
             }
             catch (Exception ex)
@@ -499,7 +499,7 @@ namespace TellaLor.Pages
             var comboBox = e.OriginalSource as ComboBox;
             if (comboBox.IsMouseCaptureWithin || comboBox.IsKeyboardFocused)
             {
-                await UpdateInstruement(false);
+                await UpdateInstrument(false);
             }
             return;
         }
@@ -520,7 +520,7 @@ namespace TellaLor.Pages
         /// Copies the state of every control into CurrentSettings and sends it to the API. Returns
         /// true only when the API returns an id above 0, and false on any exception.
         /// </summary>
-        private async Task<bool> UpdateInstruement(bool useSliderForLevels = false, bool RemoveLocally = true)
+        private async Task<bool> UpdateInstrument(bool useSliderForLevels = false, bool updateLocally = true)
         {
             try
             {
@@ -595,9 +595,9 @@ namespace TellaLor.Pages
                     this.CurrentSettings.X = code.Left;
                 }
 
-                // RemoveLocally true means the local store is updated before the API call.
+                // updateLocally true means the local store is updated before the API call.
                 // DeActivateExt passes false.
-                if (RemoveLocally)
+                if (updateLocally)
                 {
                     Globals.AddOrUpdateNewStrikeInstrumentUserSelection(localCodeId, CurrentSettings, 0);
                 }
@@ -828,7 +828,7 @@ namespace TellaLor.Pages
             Globals.RemoveUserSelectionById(this.localCodeId, this.localUserSelectionId);
             if (this.localLayoutId > 0)
             {
-                Globals.RemoveLayoutSelectionLayoutId(this.localUserSelectionId);
+                Globals.RemoveLayoutSelectionById(this.localUserSelectionId);
             }
             if (this.localLayoutId == 0)
             {
@@ -876,7 +876,7 @@ namespace TellaLor.Pages
             if (comboBox.IsMouseCaptureWithin || comboBox.IsKeyboardFocused)
             {
                 sound = Convert.ToString(comboBox.SelectedValue);
-                await UpdateInstruement();
+                await UpdateInstrument();
             }
             return;
         }
@@ -886,7 +886,7 @@ namespace TellaLor.Pages
             var slider = e.OriginalSource as Slider;
             if (slider.IsMouseCaptureWithin || slider.IsKeyboardFocused)
             {
-                await UpdateInstruement(true);
+                await UpdateInstrument(true);
             }
             return;
         }
@@ -895,7 +895,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                await UpdateInstruement(true);
+                await UpdateInstrument(true);
             }
             catch (Exception ex)
             {
@@ -908,7 +908,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                await UpdateInstruement();
+                await UpdateInstrument();
             }
             catch (Exception ex)
             {
@@ -921,7 +921,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                await UpdateInstruement();
+                await UpdateInstrument();
                 foreach (var code in CurrentSettings.AdditionalIDs)
                 {
                     await Globals.MainPage.InvokeInstrument(code, CurrentSettings.hypermode);
@@ -951,7 +951,7 @@ namespace TellaLor.Pages
                 timeInterval = dialog.ResultTimeInterval;
                 mode = dialog.ResultMode;
                 AdditionalIds.Text = dialog.ResultAdditionalIDs;
-                await UpdateInstruement();
+                await UpdateInstrument();
                 var resultTitle = dialog.ResultTitle;
                 this.strikeScore?.Title = resultTitle;
                 this.txtHeaderLabel.Text = resultTitle;
@@ -969,7 +969,7 @@ namespace TellaLor.Pages
                     }
                 }
 
-                await UpdateInstruement();
+                await UpdateInstrument();
             }
 
             return;

@@ -80,10 +80,10 @@ namespace TellaLor.Tests
         {
             var api = await SignInAsync();
 
-            Assert.True(await api.SaveWorpspace(new StrikeProfiles { Name = "Scalping" }));
+            Assert.True(await api.SaveWorkspace(new StrikeProfiles { Name = "Scalping" }));
             var scalping = (await api.GetStrikeProfiles()).Single(p => p.Name == "Scalping");
             scalping.Name = "Swing";
-            Assert.True(await api.SaveWorpspace(scalping));
+            Assert.True(await api.SaveWorkspace(scalping));
             Assert.True(await api.SaveAsWorkspace(new StrikeProfiles { StrikeProfileID = scalping.StrikeProfileID, Name = "Swing copy" }));
             var copy = (await api.GetStrikeProfiles()).Single(p => p.Name == "Swing copy");
             Assert.True(await api.SetDefaultProfile(copy));
@@ -164,7 +164,7 @@ namespace TellaLor.Tests
             Assert.False(await api.SendResetCode("demo"));
             Assert.Equal(HttpStatusCode.BadRequest, await api.UpdatePassword("demo", "x", "1"));
             Assert.Null(await api.GetStrikeProfiles());
-            Assert.False(await api.SaveWorpspace(new StrikeProfiles { Name = "x" }));
+            Assert.False(await api.SaveWorkspace(new StrikeProfiles { Name = "x" }));
             Assert.Null(await api.GetInstruments(0));
             Assert.Equal(-1, await api.AddInstrument(new StrikeInstrumentUsers()));
             Assert.Equal(-1, await api.AddInstrumentLayoutXML(new StrikeInstrumentLayout()));

@@ -27,7 +27,7 @@ namespace TellaLor.Tests
                 new StrikeInstrumentLayout { Id = 3, UserSelections = new List<StrikeInstrumentUsers> { Selection(7, 3) } }
             };
 
-            Assert.True(Globals.RemoveLayoutLayoutId(3));
+            Assert.True(Globals.RemoveLayoutById(3));
 
             Assert.Empty(Globals.AllLayouts);
             Assert.Equal(new[] { 5 }, Globals.AllInstruments[0].UserSelections.Select(u => u.ID));
