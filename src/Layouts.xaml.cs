@@ -168,16 +168,16 @@ namespace TellaLor
         /// The selection must be saved on the server first, since its returned ID names the panel
         /// and lets SetPanelContent find it again after a restore.
         /// </summary>
-        public async void defaultLookUpEdit_SelectedIndexChanged(StrikeInstruments SelectedItem, List<string> AdditionalIDs, int timeinterval = 4, string mode = "merge")
+        public async void AddInstrumentPanel(StrikeInstruments instrument, List<string> additionalIDs, int timeinterval = 4, string mode = "merge")
         {
-            var selection = await AddSelection(SelectedItem, AdditionalIDs, timeinterval, mode);
+            var selection = await AddSelection(instrument, additionalIDs, timeinterval, mode);
 
             var strikeControl = new StrikeControl(selection.InstID, selection.ID, LayoutID);
             // Create a panel
             LayoutPanel panel = layoutManager.DockController.AddPanel(DevExpress.Xpf.Layout.Core.DockType.Right);
 
             panel.Name = $"Panel_{selection.ID}";
-            panel.Caption = SelectedItem.Code;
+            panel.Caption = instrument.Code;
             panel.ShowCaption = false;
             panel.AllowFloat = false;
             panel.Content = strikeControl;
@@ -437,7 +437,7 @@ namespace TellaLor
             // Clearing the text leaves the box ready for the next search after a pick.
             lookUpEdit.Text = string.Empty;
 
-            defaultLookUpEdit_SelectedIndexChanged(selectedItem, new List<string>(), 4, "merge");
+            AddInstrumentPanel(selectedItem, new List<string>(), 4, "merge");
 
 
             // Set focus to the DockLayoutManager

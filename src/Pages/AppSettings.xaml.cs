@@ -37,7 +37,7 @@ namespace TellaLor.Pages
         /// <summary>
         /// Wired to the positive colour button in XAML.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void PositiveStrikeColor_Click(object sender, RoutedEventArgs e)
         {
             System.Windows.Forms.ColorDialog ColorPicker = new System.Windows.Forms.ColorDialog();
             ColorPicker.CustomColors = standardTSColors;
@@ -55,10 +55,9 @@ namespace TellaLor.Pages
         }
 
         /// <summary>
-        /// Despite its name, this handler is wired to the negative colour button and changes the
-        /// negative colour.
+        /// Wired to the negative colour button in XAML.
         /// </summary>
-        private void PositiveStrikeColor_Click(object sender, RoutedEventArgs e)
+        private void NegativeStrikeColor_Click(object sender, RoutedEventArgs e)
         {
             System.Windows.Forms.ColorDialog ColorPicker = new System.Windows.Forms.ColorDialog();
             ColorPicker.CustomColors = standardTSColors;

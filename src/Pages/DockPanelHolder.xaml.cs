@@ -14,7 +14,7 @@ namespace TellaLor.Pages
             this.InitializeComponent();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnLeft_Click(object sender, RoutedEventArgs e)
         {
             // Nearest LayoutGroup above the clicked button, found by walking the visual tree
             // upward.

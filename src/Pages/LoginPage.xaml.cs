@@ -119,7 +119,7 @@ namespace TellaLor.Pages
             }
         }
 
-        private async void Hyperlink_Click(object sender, RoutedEventArgs e)
+        private async void ForgotPassword_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -150,7 +150,7 @@ namespace TellaLor.Pages
 
         }
 
-        private void Hyperlink_Click_1(object sender, RoutedEventArgs e)
+        private void BackToLogin_Click(object sender, RoutedEventArgs e)
         {
             // Clears the code and both new-password fields so nothing carries over to a later
             // reset.

@@ -350,7 +350,7 @@ namespace TellaLor.Pages
         }
 
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnSettings_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -634,7 +634,7 @@ namespace TellaLor.Pages
                     {
                         var layouts = (Layouts)code as Layouts;
                         var instrument = new StrikeInstruments() { ID = this.localId, Code = this.localCodeId };
-                        layouts.defaultLookUpEdit_SelectedIndexChanged(instrument, new List<string>(CurrentSettings.AdditionalIDs), CurrentSettings.timeinterval, CurrentSettings.mode);
+                        layouts.AddInstrumentPanel(instrument, new List<string>(CurrentSettings.AdditionalIDs), CurrentSettings.timeinterval, CurrentSettings.mode);
                         return;
                     }
                     return;
@@ -891,7 +891,7 @@ namespace TellaLor.Pages
             return;
         }
 
-        private async void ToggleButton_Checked(object sender, RoutedEventArgs e)
+        private async void tgHyperMode_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -1004,10 +1004,10 @@ namespace TellaLor.Pages
             {
                 this.ckInverse.Width = 19;
             }
-            this.btn5.Width = width * 0.14;
-            if (btn5.Width < 16)
+            this.btnEdit.Width = width * 0.14;
+            if (btnEdit.Width < 16)
             {
-                this.btn5.Width = 16;
+                this.btnEdit.Width = 16;
             }
             this.Popup.Width = width * 0.16;
             if (Popup.Width < 19)
