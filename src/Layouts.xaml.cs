@@ -92,10 +92,10 @@ namespace TellaLor
             // Panel names follow "Panel_{selection ID}", as set when a panel is added; a name
             // without an underscore throws here and the catch in RestoreLayoutFromStream handles
             // it.
-            int UserInstrumentID = Convert.ToInt32(panel.Name.Split("_")[1]);
-            if (UserInstrumentID > 0)
+            int userSelectionID = Convert.ToInt32(panel.Name.Split("_")[1]);
+            if (userSelectionID > 0)
             {
-                StrikeInstrumentUsers selectedPanelSelection = Globals.GetStrikeInstrumentLayoutUserSelectionById(UserInstrumentID);
+                StrikeInstrumentUsers selectedPanelSelection = Globals.GetStrikeInstrumentLayoutUserSelectionById(userSelectionID);
                 if (selectedPanelSelection != null)
                 {
                     StrikeControl strikeControl = new StrikeControl(selectedPanelSelection.InstID, selectedPanelSelection.ID, LayoutID);
@@ -333,8 +333,8 @@ namespace TellaLor
                 width = 80,
                 hypermode = false,
                 LayoutId = this.LayoutID,
-                Y = new Point(10, 10).Y,
-                X = new Point(10, 10).X,
+                Y = 10,
+                X = 10,
                 triggerlevel = 6,
                 mode = mode,
                 timeinterval = timeinterval,
@@ -344,8 +344,7 @@ namespace TellaLor
             ApiOperations operations = new ApiOperations();
             // The ID returned by the server replaces the placeholder 0 before the score object and
             // the global registries see this selection.
-            int instrumentID = await operations.AddInstrument(selection);
-            selection.ID = instrumentID;
+            selection.ID = await operations.AddInstrument(selection);
             selection.ScoreInfo = new StrikeScore(selectedInstrument.Code, selectedInstrument.ID, selection.ID);
 
             Globals.AddOrUpdateNewStrikeInstrumentUserSelection(selectedInstrument.Code, selection, LayoutID);

@@ -98,11 +98,11 @@ namespace TellaLor.Pages
                     Settings.Default.Save();
 
                     // Unchecking recreates a popup for every selection of every active instrument.
-                    foreach (var stIn in Globals.ActiveInstruments)
+                    foreach (var instrument in Globals.ActiveInstruments)
                     {
-                        foreach (var obj in stIn.UserSelections)
+                        foreach (var selection in instrument.UserSelections)
                         {
-                            Globals.MainPage.AddSeries_Popup(stIn, obj.ID, 0);
+                            Globals.MainPage.AddSeries_Popup(instrument, selection.ID, 0);
                         }
                     }
 

@@ -11,7 +11,6 @@ namespace TellaLor.Pages
 {
     public partial class CustomInputBox : Window
     {
-        Layouts toEditLayout;
         public string ResultTitle { get; private set; }
         public string ResultSound { get; private set; }
         public string ResultAdditionalIDs { get; private set; }
@@ -46,8 +45,6 @@ namespace TellaLor.Pages
             var selectedValues = defaultLookUpEdit.EditValue as IEnumerable<object>;
             if (selectedValues != null)
             {
-                List<string> selectedIds = new List<string>();
-
                 foreach (var value in selectedValues)
                 {
 
@@ -58,11 +55,8 @@ namespace TellaLor.Pages
                         // added instrument has been fetched.
                         await Globals.MainPage.InvokeInstrument(value.ToString(), IsHyperOn);
                     }
-
-                    selectedIds.Add(value.ToString());
                 }
 
-                
                 // Joined with ",", as the constructor and StrikeControl split it.
                 ResultAdditionalIDs = string.Join(",", selectedValues);
             }

@@ -56,8 +56,6 @@ namespace TellaLor.Pages
         private void timer_Tick(object sender, EventArgs e)
         {
 
-            var wd = Models.WindowFunctions.GetPopupWindow("BTCUSD");
-
             if (index < TestScore.Length)
             {
                 int ct = TestScore[index];
@@ -176,18 +174,18 @@ namespace TellaLor.Pages
                 Globals.ResetActiveInstrumentforLazyload();
 
                 var ops = new ApiOperations();
-                var uiNstruments = await ops.GetInstruments(0);
+                var instruments = await ops.GetInstruments(0);
 
                 // For an instrument with more than one layout-free selection, the placeholder
                 // selection with ID 0 is dropped, so only real saved selections remain. An
                 // instrument whose only other selections are in layouts keeps its ID 0 entry,
                 // which gives it its tile in the category tab.
-                uiNstruments.Where(instr => instr.UserSelections.Count(u => u.LayoutId == 0) > 1).ToList()
+                instruments.Where(instr => instr.UserSelections.Count(u => u.LayoutId == 0) > 1).ToList()
                             .ForEach(instr => instr.UserSelections.Remove(
                                                                         instr.UserSelections.FirstOrDefault(
                                                                             u => (u.ID == 0))));
                 // Set All the instruments
-                Globals.AllInstruments = uiNstruments;
+                Globals.AllInstruments = instruments;
 
                 // Tracking and meters are set up before the category tabs are filled, so the
                 // Active tab sees ScoreInfo already assigned.
@@ -312,13 +310,13 @@ namespace TellaLor.Pages
                         !instrument.UserSelections.FirstOrDefault(u => (u.ID == strikeInstrumentUserID)).active)
                     return false;
 
-                var StUser = instrument.UserSelections.FirstOrDefault(u => (u.ID == strikeInstrumentUserID));
+                var userSelection = instrument.UserSelections.FirstOrDefault(u => (u.ID == strikeInstrumentUserID));
 
                 // Set Score Info
-                StUser.ScoreInfo ??= new StrikeScore(instrument.Code, instrument.ID, strikeInstrumentUserID);
+                userSelection.ScoreInfo ??= new StrikeScore(instrument.Code, instrument.ID, strikeInstrumentUserID);
 
                 // Not awaited, so a failed track call does not block opening the meter.
-                hubProxy.Invoke("TrackInstrumentv2", "{Code:'" + instrument.Code + "',HyperMode:'" + StUser.hypermode.ToString() + "'}");
+                hubProxy.Invoke("TrackInstrumentv2", "{Code:'" + instrument.Code + "',HyperMode:'" + userSelection.hypermode.ToString() + "'}");
 
                 
                 AddSeries_Popup(instrument, strikeInstrumentUserID, layoutId);
@@ -546,8 +544,7 @@ namespace TellaLor.Pages
         {
             try
             {
-                string ServerURL;
-                ServerURL = TellaLor.Properties.Settings.Default.ServerURL;
+                string ServerURL = TellaLor.Properties.Settings.Default.ServerURL;
                 // Only a null setting falls back to this address. An empty string is passed
                 // through unchanged.
                 ServerURL ??= @"https://live.pricefeed.example";
@@ -757,13 +754,13 @@ namespace TellaLor.Pages
                     {
                         foreach (string res in info.A)
                         {
-                            BarInfo Barinfo = Newtonsoft.Json.JsonConvert.DeserializeObject<BarInfo>(res);
+                            BarInfo barInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<BarInfo>(res);
 
                             // A null bar ends processing of the whole batch, not just this entry.
-                            if (Barinfo == null)
+                            if (barInfo == null)
                                 return;
 
-                            string results = string.Format("G:{0}     R:{1} - GH:{2}     RH:{3}", Barinfo.g, Barinfo.r, Barinfo.gh, Barinfo.rh);
+                            string results = string.Format("G:{0}     R:{1} - GH:{2}     RH:{3}", barInfo.g, barInfo.r, barInfo.gh, barInfo.rh);
 
                             int score = 0;
                             int greenScore = 0;
@@ -771,26 +768,26 @@ namespace TellaLor.Pages
                             // Only bars with a non-zero normal or hyper value are stored, each
                             // with a UTC stamp. The merge below uses that stamp to drop stale
                             // bars.
-                            if (Barinfo.r > 0 || Barinfo.g > 0)
+                            if (barInfo.r > 0 || barInfo.g > 0)
                             {
-                                Globals.AddOrUpdateInstrumentStrike(Barinfo.i, new BarInfoMeta()
+                                Globals.AddOrUpdateInstrumentStrike(barInfo.i, new BarInfoMeta()
                                 {
-                                    meta = Barinfo,
+                                    meta = barInfo,
                                     CreatedOn = DateTime.UtcNow
                                 });
                             }
 
-                            if (Barinfo.rh > 0 || Barinfo.gh > 0)
+                            if (barInfo.rh > 0 || barInfo.gh > 0)
                             {
-                                Globals.AddOrUpdateInstrumentStrikeHyper(Barinfo.i, new BarInfoMeta()
+                                Globals.AddOrUpdateInstrumentStrikeHyper(barInfo.i, new BarInfoMeta()
                                 {
-                                    meta = Barinfo,
+                                    meta = barInfo,
                                     CreatedOn = DateTime.UtcNow
                                 });
                             }
 
 
-                            var userSelections = Globals.GetAllUserSelectionByCodeWithAdditionalIDs(Barinfo.i);
+                            var userSelections = Globals.GetAllUserSelectionByCodeWithAdditionalIDs(barInfo.i);
                             // A failed look-up ends the rest of the batch as well; a code with
                             // no selections gives an empty list.
                             if (userSelections == null)
@@ -803,8 +800,8 @@ namespace TellaLor.Pages
                                 {
                                     if (userInsSelection.ScoreInfo != null)
                                     {
-                                        score = userInsSelection.hypermode ? Barinfo.rh : Barinfo.r;
-                                        greenScore = userInsSelection.hypermode ? Barinfo.gh : Barinfo.g;
+                                        score = userInsSelection.hypermode ? barInfo.rh : barInfo.r;
+                                        greenScore = userInsSelection.hypermode ? barInfo.gh : barInfo.g;
 
                                         // A selection with additional codes is scored from all of
                                         // its codes. An empty first entry counts as having none.
@@ -856,9 +853,7 @@ namespace TellaLor.Pages
                                         {
                                             if (score > 0 || greenScore > 0)
                                             {
-                                                var t = new Tuple<int, int>(greenScore, score);
-                                                score = t.Item1;
-                                                greenScore = t.Item2;
+                                                (score, greenScore) = (greenScore, score);
                                             }
                                         }
 
@@ -871,12 +866,12 @@ namespace TellaLor.Pages
                                             // The results string has no {0}..{3} placeholders left
                                             // at this point, so this Format call returns it
                                             // unchanged.
-                                            results = string.Format(results, Barinfo.i, DateTime.UtcNow.ToString("HH:mm:ss fff"), "Green", greenScore);
+                                            results = string.Format(results, barInfo.i, DateTime.UtcNow.ToString("HH:mm:ss fff"), "Green", greenScore);
 
                                             var el = FindElementByName<ChartView>(tabCategory, "chartView");
                                             if (el != null)
                                             {
-                                                el.AddPoint(Barinfo.i, greenScore);
+                                                el.AddPoint(barInfo.i, greenScore);
                                             }
 
                                             #region ping option checker
@@ -894,7 +889,7 @@ namespace TellaLor.Pages
                                                     if (!userInsSelection.mute)
                                                     {
                                                         // play the sound
-                                                        audioEngine.PlaySound(Ups[userInsSelection.pingsound + "_" + idx]);
+                                                        audioEngine.PlaySound(sound);
                                                     }
                                                 }
                                                 catch (Exception ex)
@@ -908,13 +903,13 @@ namespace TellaLor.Pages
                                         {
 
                                             userInsSelection.ScoreInfo.Score = (score * -1);
-                                            results = string.Format(results, Barinfo.i, DateTime.UtcNow.ToString("HH:mm:ss fff"), "Red", score);
+                                            results = string.Format(results, barInfo.i, DateTime.UtcNow.ToString("HH:mm:ss fff"), "Red", score);
 
 
                                             var el = FindElementByName<ChartView>(tabCategory, "chartView");
                                             if (el != null)
                                             {
-                                                el.AddPoint(Barinfo.i, score * -1);
+                                                el.AddPoint(barInfo.i, score * -1);
                                             }
 
                                             #region ping option checker
@@ -959,14 +954,14 @@ namespace TellaLor.Pages
                         // not time out on it.
                         var t = DateTime.UtcNow - RefreshDate;
                         RefreshDate = DateTime.MinValue;
-                        double milisecs = t.TotalMilliseconds;
+                        double milliseconds = t.TotalMilliseconds;
                         // The displayed value is the round trip minus 20%, rounded up. Example:
                         // 250 ms is shown as "Ping 200ms".
-                        milisecs -= (milisecs * .20);
-                        if (milisecs < 0)
-                            milisecs = t.TotalMilliseconds;
+                        milliseconds -= (milliseconds * .20);
+                        if (milliseconds < 0)
+                            milliseconds = t.TotalMilliseconds;
 
-                        VM.PingStatus = string.Format("Ping {0}ms", Math.Ceiling(milisecs));
+                        VM.PingStatus = string.Format("Ping {0}ms", Math.Ceiling(milliseconds));
                     }
                 }
             }
@@ -1061,7 +1056,7 @@ namespace TellaLor.Pages
 
                             u.CodeID = c.Code;
                             u.InstID = c.ID;
-                            u.ScoreInfo = u.ScoreInfo == null ? new StrikeScore(c.Code, c.ID, u.ID) : u.ScoreInfo;
+                            u.ScoreInfo ??= new StrikeScore(c.Code, c.ID, u.ID);
 
                         });
                     }
@@ -1076,10 +1071,10 @@ namespace TellaLor.Pages
                         cat.StrikeInstrumentUsers = cat.StrikeInstrumentUsers.Where(u => u.ID > 0).ToList();
                     }
                     // Find the list of instruments
-                    var Cat = FindElementByName<ItemsControl>(tabCategory, "listInstruments");
-                    if (Cat != null)
+                    var list = FindElementByName<ItemsControl>(tabCategory, "listInstruments");
+                    if (list != null)
                     {
-                        ((ItemsControl)Cat).ItemsSource = cat.StrikeInstrumentUsers.OrderBy(u => u.CodeID);
+                        list.ItemsSource = cat.StrikeInstrumentUsers.OrderBy(u => u.CodeID);
                     }
                 }
             }

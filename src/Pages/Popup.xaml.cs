@@ -122,21 +122,21 @@ namespace TellaLor.Pages
 
                 if (window is Popup)
                 {
-                    var pu = (window as Popup);
+                    var popup = window as Popup;
 
-                    if (pu.CurrentSettings != null)
+                    if (popup.CurrentSettings != null)
                     {
                         // Size and position are sent together so one save records the full window
                         // bounds.
-                        pu.CurrentSettings.height = window.Height;
-                        pu.CurrentSettings.width = window.Width;
+                        popup.CurrentSettings.height = window.Height;
+                        popup.CurrentSettings.width = window.Width;
 
-                        pu.CurrentSettings.X = window.Left;
-                        pu.CurrentSettings.Y = window.Top;
+                        popup.CurrentSettings.X = window.Left;
+                        popup.CurrentSettings.Y = window.Top;
 
                         var api = new ApiOperations();
 
-                        await api.AddInstrument(pu.CurrentSettings);
+                        await api.AddInstrument(popup.CurrentSettings);
                     }
                 }
 

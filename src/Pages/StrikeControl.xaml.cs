@@ -225,9 +225,7 @@ namespace TellaLor.Pages
                     IsPopupMode = true;
                 }
 
-                StrikeInstruments strikeInstrument = null;
-
-                strikeInstrument = Globals.GetStrikeInstrument(localCodeId);
+                StrikeInstruments strikeInstrument = Globals.GetStrikeInstrument(localCodeId);
 
                 if (strikeInstrument != null)
                 {
@@ -405,14 +403,14 @@ namespace TellaLor.Pages
                 await UpdateInstrument();
 
                 // Popup windows are found by their Uid, which is the selection id as text.
-                var code = GetPopupWindow(localUserSelectionId.ToString());
-                if (code is Popup)
+                var window = GetPopupWindow(localUserSelectionId.ToString());
+                if (window is Popup)
                 {
                     // Unchecking P closes the popup after the setting is saved. Checking it opens
                     // a new one through AddSeries.
                     if (this.Popup.IsChecked == false)
                     {
-                        code.Close();
+                        window.Close();
                     }
                 }
 
@@ -441,14 +439,14 @@ namespace TellaLor.Pages
                 // score, and sets the selection id to 0, so the next Loaded shows Activate.
                 if (!this.CurrentSettings.active)
                 {
-                    var code = GetPopupWindow(localUserSelectionId.ToString());
-                    if (this.CurrentSettings != null && this.CurrentSettings != null)
+                    var window = GetPopupWindow(localUserSelectionId.ToString());
+                    if (this.CurrentSettings != null)
                     {
                         this.CurrentSettings.ScoreInfo = null;
                     }
-                    if (code is Popup)
+                    if (window is Popup)
                     {
-                        code.Close();
+                        window.Close();
                     }
                     this.strikeScore = new StrikeScore(this.localCodeId, this.localId, this.localUserSelectionId);
                     localUserSelectionId = 0;
@@ -471,14 +469,14 @@ namespace TellaLor.Pages
             {
                 if (!this.CurrentSettings.active)
                 {
-                    var code = GetPopupWindow(localUserSelectionId.ToString());
-                    if (this.CurrentSettings != null && this.CurrentSettings != null)
+                    var window = GetPopupWindow(localUserSelectionId.ToString());
+                    if (this.CurrentSettings != null)
                     {
                         this.CurrentSettings.ScoreInfo = null;
                     }
-                    if (code is Popup)
+                    if (window is Popup)
                     {
-                        code.Close();
+                        window.Close();
                     }
                     this.strikeScore = new StrikeScore(this.localCodeId, this.localId, this.localUserSelectionId);
                     await UpdateInstrument(false, false);
@@ -528,7 +526,7 @@ namespace TellaLor.Pages
                 this.CurrentSettings.inverse = this.ckInverse.IsChecked == true;
                 this.CurrentSettings.Title = this.txtHeaderLabel.Text == null ? "" : this.txtHeaderLabel.Text;
                 this.CurrentSettings.ping = this.Ping.IsChecked == true;
-                this.CurrentSettings.pingsound = Convert.ToString(sound);
+                this.CurrentSettings.pingsound = sound;
                 this.CurrentSettings.timeinterval = timeInterval;
                 this.CurrentSettings.mode = mode;
                 this.CurrentSettings.popup = this.Popup.IsChecked == true;
@@ -586,13 +584,13 @@ namespace TellaLor.Pages
 
                 // When the selection is shown as a popup, its current size and position are saved
                 // with the settings.
-                var code = GetPopupWindow(localUserSelectionId.ToString());
-                if (code != null)
+                var window = GetPopupWindow(localUserSelectionId.ToString());
+                if (window != null)
                 {
-                    this.CurrentSettings.height = code.Height;
-                    this.CurrentSettings.width = code.Width;
-                    this.CurrentSettings.Y = code.Top;
-                    this.CurrentSettings.X = code.Left;
+                    this.CurrentSettings.height = window.Height;
+                    this.CurrentSettings.width = window.Width;
+                    this.CurrentSettings.Y = window.Top;
+                    this.CurrentSettings.X = window.Left;
                 }
 
                 // updateLocally true means the local store is updated before the API call.
@@ -629,10 +627,10 @@ namespace TellaLor.Pages
                 if (localLayoutId > 0)
                 {
                     //Layout dockable exists
-                    var code = GetApplicationWindow("L" + localLayoutId.ToString());
-                    if (code is Layouts)
+                    var window = GetApplicationWindow("L" + localLayoutId.ToString());
+                    if (window is Layouts)
                     {
-                        var layouts = (Layouts)code as Layouts;
+                        var layouts = (Layouts)window;
                         var instrument = new StrikeInstruments() { ID = this.localId, Code = this.localCodeId };
                         layouts.AddInstrumentPanel(instrument, new List<string>(CurrentSettings.AdditionalIDs), CurrentSettings.timeinterval, CurrentSettings.mode);
                         return;
@@ -655,7 +653,7 @@ namespace TellaLor.Pages
                     selection.popup = true;
                     selection.Title = localCodeId;
                     selection.CodeID = localCodeId;
-                    selection.pingsound = Convert.ToString(sound);
+                    selection.pingsound = sound;
                     selection.InstID = orig.InstID;
                     selection.ID = 0;
                     selection.height = 100;
@@ -837,13 +835,12 @@ namespace TellaLor.Pages
             else
             {
                 //Layout dockable exists
-                var code = GetApplicationWindow("L" + this.localLayoutId.ToString());
-                if (code is Layouts)
+                var window = GetApplicationWindow("L" + this.localLayoutId.ToString());
+                if (window is Layouts)
                 {
-                    var layouts = (Layouts)code as Layouts;
+                    var layouts = (Layouts)window;
                     // The docked panel is found by the name "Panel_" plus the selection id and
                     // removed from the layout.
-                    var item = layouts.layoutManager.ActiveDockItem;
                     var items = layouts.layoutManager.GetItems().OfType<DevExpress.Xpf.Docking.LayoutPanel>().ToList();
                     var dockedpanel = items.Where(u => u.Name == "Panel_" + localUserSelectionId.ToString()).FirstOrDefault();
                     layouts.layoutManager.DockController.RemovePanel(dockedpanel);
@@ -941,9 +938,9 @@ namespace TellaLor.Pages
         /// </summary>
         private async void EditTitle_Click(object sender, RoutedEventArgs e)
         {
-            var title = (this.DataContext as StrikeScore);
+            var score = this.DataContext as StrikeScore;
 
-            var dialog = new CustomInputBox(title?.Title, sound, AdditionalIds.Text, timeInterval, mode, localCodeId, Hypermode.IsChecked.Value);
+            var dialog = new CustomInputBox(score?.Title, sound, AdditionalIds.Text, timeInterval, mode, localCodeId, Hypermode.IsChecked.Value);
             var dialogResult = dialog.ShowDialog();
             if (dialogResult == true)
             {
@@ -956,10 +953,10 @@ namespace TellaLor.Pages
                 this.strikeScore?.Title = resultTitle;
                 this.txtHeaderLabel.Text = resultTitle;
 
-                var code = GetPopupWindow(localUserSelectionId.ToString());
-                if (code is Popup)
+                var window = GetPopupWindow(localUserSelectionId.ToString());
+                if (window is Popup)
                 {
-                    code.Close();
+                    window.Close();
                     var instrument = Globals.GetStrikeInstrumentByUserSelectionId(localUserSelectionId);
                     var instSelection = instrument.UserSelections.FirstOrDefault(u => u.ID == localUserSelectionId);
                     if (instSelection != null)
