@@ -6,7 +6,8 @@ namespace TellaLor.Resolution
     /// Size and centring are based on the primary screen only.
     /// </summary>
     public static class ResolutionHelper
-    {public static void AdjustWindowSize(Window window, double WidthRatio, double HeightRatio)
+    {
+        public static void AdjustWindowSize(Window window, double WidthRatio, double HeightRatio)
         {
             // Example: with a 1920 wide screen and WidthRatio 0.5, Width is 960 and Left is 480.
             double screenWidth = SystemParameters.PrimaryScreenWidth;
